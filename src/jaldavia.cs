@@ -17,10 +17,10 @@ namespace jaldavia {
         public static KeyboardHook mKeyHook;
 
 		[DllImport("user32.dll")]
-		private static extern int FindWindow(string className, string windowText);
+		internal static extern int FindWindow(string className, string windowText);
 
 		[DllImport("user32.dll")]
-		private static extern int ShowWindow(int hwnd, int command);
+		internal static extern int ShowWindow(int hwnd, int command);
 
         private static string VERSION = "dssb_1.0.3";
         private static string URL_KEY = "dssb_url";
