@@ -35,8 +35,8 @@ namespace jaldavia.Tests {
 		public void openRefusesAFileThatIsNotASecureTestFile() {
 			String renamed = Path.ChangeExtension(makeDssb("dssb_url=x"), ".txt");
 			File.Move(Path.ChangeExtension(renamed, ".dssb"), renamed);
-			Assert.Equal(1, boxesShownByMain(renamed));
-			Assert.Equal(1, boxesShownByMain(makeDssb("userId=7")));
+			Assert.Equal(new object[] { 1 }, buttonsOfTheBoxesShownByMain(renamed));
+			Assert.Equal(new object[] { 1 }, buttonsOfTheBoxesShownByMain(makeDssb("userId=7")));
 		}
 
 		[Fact]
@@ -158,21 +158,23 @@ namespace jaldavia.Tests {
 		}
 
 		/// <summary>
-		/// Runs the program's Main on a file, closes each message box it shows and counts them
+		/// Runs the program's Main on a file and closes each message box that it shows: a refusal has one button, OK
 		/// </summary>
-		private int boxesShownByMain(String file) {
+		private object[] buttonsOfTheBoxesShownByMain(String file) {
 			ArrayList boxes = new ArrayList();
+			ArrayList buttons = new ArrayList();
 			Thread main = new Thread(() => typeof(jaldavia).Assembly.EntryPoint.Invoke(null, new object[] { new String[] { file } }));
 			main.Start();
 			while (!main.Join(200)) {
 				foreach (Form box in Application.OpenForms) {
 					if (!boxes.Contains(box) && box.IsHandleCreated) {
 						boxes.Add(box);
+						buttons.Add(box.Controls.Count);
 						box.BeginInvoke(new MethodInvoker(box.Close));
 					}
 				}
 			}
-			return boxes.Count;
+			return buttons.ToArray();
 		}
 
 		/// <summary>
