@@ -103,16 +103,18 @@ namespace jaldavia.Tests {
 
 		[Fact]
 		public void watchKillsBlacklistedPrograms() {
+			// Started before the watch: Mono may name a child of its own by its path while it starts one
+			Process bad = startOwn(mName + "bad", mName + "bad");
+			Process other = startOwn(mName + "good", mName + "good");
 			load("dssb_url=x", "process_blacklist=" + mName + "bad");
 			WinUtils.startSecurityCheckThread();
 			try {
-				Process bad = startOwn(mName + "bad", mName + "bad");
-				Process other = startOwn(mName + "good", mName + "good");
 				Assert.True(bad.WaitForExit(5000));
 				Assert.False(other.HasExited);
 			}
 			finally {
 				WinUtils.stopSecurityCheckThread();
+				Thread.Sleep(1500); // the watch's last round ends
 			}
 		}
 
