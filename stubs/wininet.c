@@ -37,6 +37,12 @@ static int readCache(char ***urls) {
 	return count;
 }
 
+static void freeCache(char **urls, int count) {
+	while (count)
+		free(urls[--count]);
+	free(urls);
+}
+
 /* Gives the next entry in buf; a buffer that is missing or too small gets the size it needs and skips nothing. */
 static int nextEntry(Enumeration *e, char *buf, int *size) {
 	char *url;
@@ -64,9 +70,7 @@ void *FindFirstUrlCacheEntryA(const char *pattern, char *buf, int *size) {
 	e->count = readCache(&e->urls);
 	if (nextEntry(e, buf, size))
 		return e;
-	while (e->count)
-		free(e->urls[--e->count]);
-	free(e->urls);
+	freeCache(e->urls, e->count);
 	free(e);
 	return NULL;
 }
@@ -87,9 +91,7 @@ int DeleteUrlCacheEntryA(const char *url) {
 				fprintf(file, "%s\n", urls[i]);
 	if (file)
 		fclose(file);
-	for (i = 0; i < count; i++)
-		free(urls[i]);
-	free(urls);
+	freeCache(urls, count);
 	if (!found)
 		errno = ERROR_FILE_NOT_FOUND;
 	return found;
