@@ -23,6 +23,9 @@ namespace jaldavia {
 	
 	    [DllImport("wininet",EntryPoint="DeleteUrlCacheEntryA",SetLastError=true,CharSet=CharSet.Auto, CallingConvention=CallingConvention.StdCall)]
 	    public static extern bool DeleteUrlCacheEntry(IntPtr lpszUrlName);
+
+	    [DllImport("wininet",SetLastError=true,CharSet=CharSet.Auto, CallingConvention=CallingConvention.StdCall)]
+	    public static extern bool FindCloseUrlCache(IntPtr hEnumHandle);
 	
 	    [StructLayout(LayoutKind.Explicit, Size=80)]
 	    public struct INTERNET_CACHE_ENTRY_INFOA {
@@ -129,11 +132,12 @@ namespace jaldavia {
 						    rc = FindNextUrlCacheEntry(enumHndl, buf, ref entrySize);
 					    }
 					    else {
-						    continue; // ignore error and continue
+						    break; // any other error ends the enumeration
 					    }
 				    }
 			    }
 
+			    FindCloseUrlCache(enumHndl);
 			    Marshal.FreeHGlobal(buf);
 		    }
 		    catch(Exception e) {

@@ -79,6 +79,12 @@ int FindNextUrlCacheEntryA(Enumeration *e, char *buf, int *size) {
 	return nextEntry(e, buf, size);
 }
 
+int FindCloseUrlCache(Enumeration *e) {
+	freeCache(e->urls, e->count);
+	free(e);
+	return 1;
+}
+
 int DeleteUrlCacheEntryA(const char *url) {
 	char **urls;
 	int count = readCache(&urls), found = 0, i;
