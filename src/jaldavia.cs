@@ -203,6 +203,7 @@ namespace jaldavia {
                     total += cnt;
                     cnt = br.Read(bytes, 0, 256);
                 }
+                br.Close();
                 if (total < hdrLen) {
                     return;
                 }
