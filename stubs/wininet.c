@@ -65,24 +65,23 @@ static int nextEntry(Enumeration *e, char *buf, int *size) {
 	return 1;
 }
 
+int FindCloseUrlCache(Enumeration *e) {
+	freeCache(e->urls, e->count);
+	free(e);
+	return 1;
+}
+
 void *FindFirstUrlCacheEntryA(const char *pattern, char *buf, int *size) {
 	Enumeration *e = calloc(1, sizeof *e);
 	e->count = readCache(&e->urls);
 	if (nextEntry(e, buf, size))
 		return e;
-	freeCache(e->urls, e->count);
-	free(e);
+	FindCloseUrlCache(e);
 	return NULL;
 }
 
 int FindNextUrlCacheEntryA(Enumeration *e, char *buf, int *size) {
 	return nextEntry(e, buf, size);
-}
-
-int FindCloseUrlCache(Enumeration *e) {
-	freeCache(e->urls, e->count);
-	free(e);
-	return 1;
 }
 
 int DeleteUrlCacheEntryA(const char *url) {
