@@ -208,13 +208,13 @@ namespace jaldavia {
                     return;
                 }
                 byte[] bstring = stream.ToArray();
-                for (int i0 = hdrLen; i0 < total; i0++) {
-                    bstring[i0] ^= bstring[i0 % hdrLen];
+                for (int i = hdrLen; i < total; i++) {
+                    bstring[i] ^= bstring[i % hdrLen];
                 }
                 string fileString = new UTF8Encoding().GetString(bstring, hdrLen, total - hdrLen);
                 string[] parts = fileString.Split('&');
-                for (int i1 = 0; parts != null && i1 < parts.Length; i1++) {
-                    string[] namevalue = parts[i1].Split('=');
+                for (int i = 0; parts != null && i < parts.Length; i++) {
+                    string[] namevalue = parts[i].Split('=');
                     if (namevalue != null && namevalue.Length == 2)
                         mParamsTable.Add(namevalue[0], namevalue[1]);
                 }
