@@ -129,7 +129,7 @@ namespace jaldavia {
                 while (dict.MoveNext()) {
                     string key = (string)dict.Key;
                     if (key != CHALLENGE_KEY && key != URL_KEY && key != CLOSE_BUTTON_KEY && key != PROCESS_WHITELIST && key != PROCESS_BLACKLIST && key != SERVICE_BLACKLIST && key != SECURITY_MODE && key != UNAUTH_ACCESS_URL)
-                        postData = postData + key + "=" + (string)mParamsTable[key] + "&";
+                        postData = postData + key + "=" + mParamsTable[key] + "&";
                 }
             }
             catch (Exception e) {
